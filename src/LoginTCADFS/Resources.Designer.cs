@@ -69,7 +69,7 @@ namespace LoginTCADFS {
         ///  document.confirmExit = false
         ///  var loginForm = document.getElementById(&#39;loginForm&#39;)
         ///  // https://www.w3schools.com/jsref/event_preventdefault.asp
-        ///  if (event.preventDefault &amp;&amp; typeof event.preventDefault === â&apos;function â&apos;) {
+        ///  if (event.preventDefault &amp;&amp; typeof event.preventDefault === &apos;function&apos;) {
         ///    event.preventDefault()
         ///  }
         ///  // https://www.w3schools.com/js/js_htmld [rest of string was truncated]&quot;;.

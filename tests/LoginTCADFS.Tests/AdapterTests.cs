@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace LoginTCADFS.Tests {
@@ -41,8 +42,12 @@ namespace LoginTCADFS.Tests {
         private LoginTCAuthenticationAdapter adapter;
 
         public AdapterTests() {
-            Configuration configuration = new Configuration("api.example.test", ApiKey, ApplicationId, 60, true);
-            adapter = new LoginTCAuthenticationAdapter(configuration, logger, new RNGCryptoServiceProvider(), new SystemDateTimeFactory());
+            adapter = make(true);
+        }
+
+        private LoginTCAuthenticationAdapter make(bool localeToggleEnabled) {
+            Configuration configuration = new Configuration("api.example.test", ApiKey, ApplicationId, 60, localeToggleEnabled);
+            return new LoginTCAuthenticationAdapter(configuration, logger, new RNGCryptoServiceProvider(), new SystemDateTimeFactory());
         }
 
         private Context begin(string username) {
@@ -87,6 +92,33 @@ namespace LoginTCADFS.Tests {
             Assert.Equal("http://schemas.microsoft.com/ws/2008/06/identity/claims/authenticationmethod", claim.Type);
             Assert.Equal(adapter.Metadata.AuthenticationMethods, new[] { claim.Value });
             Assert.Equal(new[] { "Information: Showing login page for alice", "Information: Successfully authenticated alice" }, logger.Messages);
+        }
+
+        [Fact]
+        public void PageHandsTheRequestTokenToTheIframe() {
+            Context context = new Context();
+            IAdapterPresentationForm page = (IAdapterPresentationForm) adapter.BeginAuthentication(
+                new Claim(ClaimTypes.WindowsAccountName, "alice"), null, context);
+            Assert.Equal("LoginTC", page.GetPageTitle(1033));
+            Assert.Contains("HTMLFormElement.prototype.submit = function() {", page.GetFormPreRenderHtml(1033));
+
+            // The parameter script, then the form resource, then the sign-out link.
+            Match html = Regex.Match(page.GetFormHtml(1033), "^<div id=\"loginArea\"><script type=\"text/javascript\">\r\n" +
+                "window.logintc = {strings: {messageExpiredSession: 'Your session has expired. The page will be reloaded.'}, " +
+                "params: {url: 'https://api.example.test/iframe/u/application\\?source=LoginTCADFS&version=[0-9.]+', " +
+                "applicationId: 'application', requestToken: '([^']+)', displayLocaleToggle: true}};\r\n</script>" +
+                "<iframe id=\"authenticationIframe\".*<form method=\"post\" id=\"loginForm\">.*</form>" +
+                "<div class=\"groupMargin\">\r\n<a href=\"/adfs/ls/\\?wa=wsignout1.0\">Sign out</a>\r\n</div></div>$", RegexOptions.Singleline);
+            Assert.True(html.Success);
+            RequestToken request = new RequestTokenGenerator(Encoding.UTF8.GetBytes(ApiKey))
+                .Extract(html.Groups[1].Value, DateTime.UtcNow, TimeSpan.FromMinutes(1));
+            Assert.Equal(new[] { context.Data["LoginTCNonce"], ApplicationId, "alice" }, new[] { request.Nonce, request.ApplicationId, request.Username });
+
+            string french = page.GetFormHtml(1036);
+            Assert.Contains("messageExpiredSession: 'Votre session a expiré. La page sera rechargée.'", french);
+            Assert.Contains(">Se déconnecter</a>", french);
+            page = (IAdapterPresentationForm) make(false).BeginAuthentication(new Claim(ClaimTypes.WindowsAccountName, "alice"), null, new Context());
+            Assert.Contains("displayLocaleToggle: false}", page.GetFormHtml(12));
         }
 
         [Fact]
