@@ -1,7 +1,4 @@
-using Microsoft.IdentityServer.Web.Authentication.External;
 using Newtonsoft.Json;
-using System;
-using System.Security.Cryptography;
 
 namespace LoginTC.ADFS.Tokens {
     /// <summary>
