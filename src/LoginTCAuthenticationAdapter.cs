@@ -142,7 +142,7 @@ namespace LoginTC.ADFS {
                         // successful.
                         return null;
                     }
-                } catch (LoginTC.Util.Security.JsonTokenGeneratorException ex) {
+                } catch (JsonTokenGeneratorException ex) {
                     logger.Log(String.Format("Error authenticating {0}: {1}", username, ex), SeverityLevel.Warning);
                     throw new ExternalAuthenticationException("Invalid response token.", ex, context);
                 }
